@@ -16,26 +16,48 @@ using Xunit;
 
 namespace AssinadorWF.Tests
 {
-    /// <summary>O MainForm num thread de tela próprio, aberto com um link como o programa o recebe.</summary>
+    /// <summary>
+    /// O MainForm aberto com um link como o programa o recebe, no thread de tela que serve a todos os testes:
+    /// sob o Mono, o contexto de sincronização do Windows Forms fica preso ao primeiro thread que o cria.
+    /// </summary>
     sealed class Tela : IDisposable
     {
-        private readonly Thread thread;
+        private static readonly Control ui = IniciarThreadDeTela();
         public MainForm Form { get; private set; }
 
         public Tela(string link)
         {
             Certificado.Importar();
-            var carregado = new ManualResetEventSlim();
-            thread = new Thread(() =>
+            Form = NaTela(() =>
             {
-                Form = new MainForm();
-                Campo("_args").SetValue(Form, WebUtil.ParseArgs(link));
-                Form.Load += (s, e) => carregado.Set();
-                Application.Run(Form);
+                var form = new MainForm();
+                Campo("_args").SetValue(form, WebUtil.ParseArgs(link));
+                form.Show();
+                return form;
             });
+        }
+
+        private static Control IniciarThreadDeTela()
+        {
+            Control controle = null;
+            var pronto = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                controle = new Control();
+                controle.CreateControl();
+                pronto.Set();
+                Application.Run();
+            });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(carregado.Wait(20000), "a tela não abriu");
+            pronto.Wait();
+            return controle;
+        }
+
+        public static T NaTela<T>(Func<T> acao)
+        {
+            return (T)ui.Invoke(acao);
         }
 
         private static FieldInfo Campo(string nome)
@@ -45,7 +67,7 @@ namespace AssinadorWF.Tests
 
         public T Em<T>(Func<T> acao)
         {
-            return (T)Form.Invoke(acao);
+            return NaTela(acao);
         }
 
         public T Controle<T>(string nome) where T : Control
@@ -81,8 +103,7 @@ namespace AssinadorWF.Tests
 
         public void Dispose()
         {
-            Form.Invoke((MethodInvoker)Form.Close);
-            thread.Join();
+            Em(() => { Form.Close(); return true; });
         }
     }
 

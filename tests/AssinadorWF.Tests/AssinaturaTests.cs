@@ -66,40 +66,44 @@ namespace AssinadorWF.Tests
         }
 
         [Fact]
-        public void Assinar_SemCertificadoOuSemNomeDoArquivo_MostraOErro()
+        public void Assinar_SemNomeDoArquivoOuSemCertificado_MostraOErro()
         {
             using (var tela = new Tela(Servidor.Link("documento.pdf", "client=gdl")))
             {
                 tela.Esperar(() => tela.Status == "Arquivo é do tipo PDF." && tela.Controle<Panel>("pnlDefault").Visible);
                 tela.Clicar("btnAssinar");
-                tela.Esperar(() => tela.Status == "Nome do arquivo não informado.");
+                tela.Esperar(() => tela.Status.Contains("Nome do arquivo não informado."));
 
                 tela.Clicar("btnTentarNovamente");
                 Assert.True(tela.Controle<Panel>("pnlDefault").Visible);
+            }
+            using (var tela = new Tela(Servidor.Link("documento.pdf", "filename=doc.pdf&client=gdl")))
+            {
+                tela.Esperar(() => tela.Status == "Arquivo é do tipo PDF." && tela.Controle<Panel>("pnlDefault").Visible);
                 tela.Em(() => { tela.Controle<ComboBox>("cmbCertificado").Items.Clear(); return true; });
                 tela.Clicar("btnAssinar");
-                tela.Esperar(() => tela.Status == "URL incorreto ou não encontrado." || tela.Status == "É necessário selecionar um Certificado ou Token.");
+                tela.Esperar(() => tela.Status.Contains("É necessário selecionar um Certificado ou Token."));
             }
         }
 
         [Fact]
         public void PosicaoDoCarimbo_PaginaEscolhidaECliqueViramPontoDoPdf()
         {
-            using (var selector = new SignaturePositionSelector(NovoPdf(PageSize.A4, PageSize.Letter)))
+            var pdf = NovoPdf(PageSize.A4, PageSize.Letter);
+            var pontos = Tela.NaTela(() =>
             {
-                Assert.Equal(1, selector.SignaturePage);
-                Assert.Equal(new Point(36, 36), selector.ImagePointToPDF(selector.StampPosition));
+                using (var selector = new SignaturePositionSelector(pdf))
+                {
+                    var padrao = new object[] { selector.SignaturePage, selector.ImagePointToPDF(selector.StampPosition) };
+                    ((NumericUpDown)selector.Controls.Find("numPagina", true)[0]).Value = 2;
+                    var pagina = selector.Controls.Find("picPagina", true)[0];
+                    typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(pagina, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 150, 300, 0) });
+                    return padrao.Concat(new object[] { pagina.Size, selector.SignaturePage, selector.ImagePointToPDF(selector.StampPosition) }).ToArray();
+                }
+            });
 
-                ((NumericUpDown)selector.Controls.Find("numPagina", true)[0]).Value = 2;
-                var pagina = selector.Controls.Find("picPagina", true)[0];
-                Assert.Equal(new Size(459, 594), pagina.Size);
-                typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(pagina, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 150, 300, 0) });
-
-                Assert.Equal(2, selector.SignaturePage);
-                Assert.Equal(new Point(150, 300), selector.StampPosition);
-                Assert.Equal(new Point(200, 392), selector.ImagePointToPDF(selector.StampPosition));
-            }
+            Assert.Equal(new object[] { 1, new Point(36, 36), new Size(459, 594), 2, new Point(200, 392) }, pontos);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace AssinadorWF.Tests
         {
             using (var tela = new Tela(""))
             {
-                Assert.Equal("Carregando aplicativo...", tela.Status);
+                tela.Esperar(() => tela.Status == "Carregando aplicativo...", 2);
                 Assert.Equal("v1.0.0.0", tela.Em(() => ((StatusStrip)tela.Form.Controls.Find("statusStrip1", false)[0]).Items["lblVersionNumber"].Text));
                 tela.Esperar(() => !tela.Form.Visible, 8);
                 Assert.Equal("Aguardando link...", tela.Status);
