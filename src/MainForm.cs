@@ -284,17 +284,17 @@ namespace AssinadorWF
 
                 if (string.IsNullOrEmpty(apiUrl))
                 {
-                    throw new ArgumentNullException("URL incorreto ou não encontrado.");
+                    throw new ArgumentNullException(null, "URL incorreto ou não encontrado.");
                 }
 
                 if (string.IsNullOrEmpty(nomeArquivo))
                 {
-                    throw new ArgumentNullException("Nome do arquivo não informado.");
+                    throw new ArgumentNullException(null, "Nome do arquivo não informado.");
                 }
 
                 if (string.IsNullOrEmpty(certificateName))
                 {
-                    throw new ArgumentNullException("É necessário selecionar um Certificado ou Token.");
+                    throw new ArgumentNullException(null, "É necessário selecionar um Certificado ou Token.");
                 }
 
                 if (isPDF)

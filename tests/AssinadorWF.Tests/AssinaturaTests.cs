@@ -72,7 +72,7 @@ namespace AssinadorWF.Tests
             {
                 tela.Esperar(() => tela.Status == "Arquivo é do tipo PDF." && tela.Controle<Panel>("pnlDefault").Visible);
                 tela.Clicar("btnAssinar");
-                tela.Esperar(() => tela.Status.Contains("Nome do arquivo não informado."));
+                tela.Esperar(() => tela.Status == "Nome do arquivo não informado.");
 
                 tela.Clicar("btnTentarNovamente");
                 Assert.True(tela.Controle<Panel>("pnlDefault").Visible);
@@ -82,7 +82,7 @@ namespace AssinadorWF.Tests
                 tela.Esperar(() => tela.Status == "Arquivo é do tipo PDF." && tela.Controle<Panel>("pnlDefault").Visible);
                 tela.Em(() => { tela.Controle<ComboBox>("cmbCertificado").Items.Clear(); return true; });
                 tela.Clicar("btnAssinar");
-                tela.Esperar(() => tela.Status.Contains("É necessário selecionar um Certificado ou Token."));
+                tela.Esperar(() => tela.Status == "É necessário selecionar um Certificado ou Token.");
             }
         }
 
