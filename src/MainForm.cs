@@ -255,6 +255,7 @@ namespace AssinadorWF
             try
             {
                 pnlStatusLoading("Assinando...");
+                successMessage = "Assinado com sucesso";
 
                 string apiUrl;
                 args.TryGetValue("url", out apiUrl);
@@ -321,7 +322,7 @@ namespace AssinadorWF
                         bool uploadSuccess = false;
                         IRestResponse response = null;
 
-                        for (; attempts < 3; attempts++, 
+                        for (; attempts <= 3; attempts++, 
                             Signer_ReportSigningProgress(this, "Erro: " + response?.Content),
                             Signer_ReportSigningProgress(this, "Tentando novamente (" + attempts + "/3)"), 
                             System.Threading.Thread.Sleep(500))
@@ -337,6 +338,8 @@ namespace AssinadorWF
                                 break;
                             }
 
+                            if (attempts == 3)
+                                break;
                         }
 
                         if (uploadSuccess)
@@ -624,6 +627,7 @@ namespace AssinadorWF
 
         private void btnFecharPermanente_Click(object sender, EventArgs e)
         {
+            notifyIcon.Dispose();
             Application.Exit();
         }
 
@@ -679,6 +683,12 @@ namespace AssinadorWF
         #region Show e hide
         private void MinimizarNotificacao()
         {
+            if (notifyIcon != null)
+            {
+                notifyIcon.ContextMenu.Dispose();
+                notifyIcon.Dispose();
+            }
+
             var notificationMenu = new ContextMenu();
             notificationMenu.MenuItems.Add(new MenuItem("A&brir", NotifyIconClick));
             notificationMenu.MenuItems.Add(new MenuItem("S&air", btnFecharPermanente_Click));
