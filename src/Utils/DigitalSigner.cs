@@ -31,7 +31,7 @@ namespace AssinadorDigital.Utils
             using (var saida = new FileStream(assinado, FileMode.Create))
             {
                 ReportSigningProgress?.Invoke(this, "Preparando assinatura");
-                var stamper = PdfStamper.CreateSignature(reader, saida, '\0');
+                var stamper = PdfStamper.CreateSignature(reader, saida, '\0', null, true);
                 var sap = stamper.SignatureAppearance;
                 sap.SetVisibleSignature(new iTextSharp.text.Rectangle(SignatureLLX, SignatureLLY,
                     SignatureLLX + LarguraCarimbo, SignatureLLY + AlturaCarimbo), SignaturePage, null);

@@ -48,6 +48,11 @@ namespace AssinadorWF.Tests
                     .Select(s => Encoding.GetEncoding(1252).GetString(PdfReader.GetStreamBytes(s)));
                 Assert.Contains(textos, t => t.Contains("maria") && t.Contains("CODIGO123456") && t.Contains("SENHA1"));
             }
+            using (var reader = new PdfReader(signer.SignPDF(pdf, Certificado.Nome, "segunda.pdf", true, "gdl", "", "", "")))
+            {
+                Assert.Equal(2, reader.AcroFields.GetSignatureNames().Count);
+                Assert.All(reader.AcroFields.GetSignatureNames(), nome => Assert.True(reader.AcroFields.VerifySignature(nome).Verify()));
+            }
         }
 
         [Fact]
