@@ -12,7 +12,6 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using Process = System.Diagnostics.Process;
 
 namespace AssinadorWF
 {
@@ -435,9 +434,7 @@ namespace AssinadorWF
 
         private void FileIsPDF(string filepath)
         {
-            long size = 0;
-            FileInfo info = new FileInfo(filepath);
-            size = info.Length;
+            long size = new FileInfo(filepath).Length;
 
             if (size < 1)
             {
