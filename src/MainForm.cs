@@ -93,7 +93,7 @@ namespace AssinadorWF
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void MainForm_Load(object sender, EventArgs e)
         {
             try
             {
@@ -628,7 +628,7 @@ namespace AssinadorWF
             Application.Exit();
         }
 
-        private void toolStripStatusLabel1_Click(object sender, EventArgs e)
+        private void lblCarregando_Click(object sender, EventArgs e)
         {
             if (!logForm.Visible)
             {
@@ -805,7 +805,7 @@ namespace AssinadorWF
             this.lblCarregando.Name = "lblCarregando";
             this.lblCarregando.Size = new Size(198, 17);
             this.lblCarregando.Spring = true;
-            this.lblCarregando.Click += new EventHandler(this.toolStripStatusLabel1_Click);
+            this.lblCarregando.Click += new EventHandler(this.lblCarregando_Click);
             // 
             // toolStripProgressBar1
             // 
@@ -1028,7 +1028,7 @@ namespace AssinadorWF
             this.Name = "MainForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Assinador Digital";
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.MainForm_Load);
             this.statusStrip1.ResumeLayout(false);
             this.statusStrip1.PerformLayout();
             this.pnlDefault.ResumeLayout(false);
